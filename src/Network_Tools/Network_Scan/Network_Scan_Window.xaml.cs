@@ -67,7 +67,7 @@ namespace Network_Tools
             cbFilterPQM1588.IsChecked = FilterPQM1588_Checked;
         }
 
-        void NS_ScanCompleted(List<ScanInfo> ScanInfos)
+        void NS_ScanCompleted(List<ScanInfo> Scaninfos)
         {
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                                                        (Action)(() =>
@@ -77,13 +77,13 @@ namespace Network_Tools
                                                        ));
         }
 
-        bool NS_Progress(ScanInfo ti, uint CountReady, uint CountAll)
+        bool NS_Progress(ScanInfo Scaninfo, uint CountReady, uint CountAll)
         {
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                                                        (Action)(() =>
                                                        {
                                                            tbStatus_Bottom.Text = String.Format(Network_Tools.Properties.Resources.Ermittle_MACAdresse_von_IPAdresse_0_1_von_2,
-                                                                                     ti.IPAddr, CountReady, CountAll);
+                                                                                     Scaninfo.IPAddr, CountReady, CountAll);
                                                        }
                                                        ));
             return Abbruch;
