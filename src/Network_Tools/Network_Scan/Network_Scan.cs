@@ -52,7 +52,7 @@ namespace Network_Tools
     public class Network_Scan
     {
         private const uint ERROR_SUCCESS = 0;
-        private const uint BlockGroesse = 512;
+        public const uint BlockGroesse = 512;
 
         [DllImport("iphlpapi.dll", ExactSpelling = true)]
         private static extern uint SendARP(uint DestIP, uint SrcIP, byte[] pMacAddr, ref uint PhyAddrLen);

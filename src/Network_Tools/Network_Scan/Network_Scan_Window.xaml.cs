@@ -133,7 +133,7 @@ namespace Network_Tools
                 {
                     if (addressCount > 0x2000)
                     {
-                        var Sekunden = addressCount / 512 * 5;
+                        var Sekunden = addressCount / Network_Scan.BlockGroesse * 5;
                         if (MessageBox.Show(String.Format(Network_Tools.Properties.Resources.Die_Scandauer_wird_voraussichtlich_0_Minuten_betragen,
                                                            swtools.SekToMinSek(Sekunden)),
                                             Network_Tools.Properties.Resources.WARNUNG, MessageBoxButton.OKCancel, MessageBoxImage.Warning, MessageBoxResult.Cancel)
